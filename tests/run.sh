@@ -33,7 +33,9 @@ layout() {
   echo '<values><value name="DisplayName" type="string">Kajo</value></values>' > "$key/values.xml"
   cp "$build" "$root/KajoUninstall.exe"
 }
-snapshot() { (cd "$HOME" && find . | sort); }
+snapshot() { (cd "${1:-$HOME}" && find . | sort); }
+# unchanged EXIT: the run ended with EXIT and HOME still holds what the caller's $before listed.
+unchanged() { [ $rc = $1 ] && [ "$(snapshot)" = "$before" ]; }
 
 # run [BUTTON...] -- [ARG...]: starts the exe, clicks each button in turn as its box appears and
 # sets rc to the exit code; a run still going after 20 seconds is killed and fails its case.
@@ -62,31 +64,31 @@ confirmed_uninstall() {
   run Yes --
   [ $rc = 0 ] || return 1
   for i in $(seq 60); do [ -e "$root/KajoUninstall.exe" ] || break; sleep 0.5; done
-  [ "$(cd "$root" && find . | sort | tr '\n' ' ')" = ". ./.kajo-install ./Kajo ./projects ./projects/tarina.txt ./versions ./$v1 ./$v1/notes ./$v1/notes/tarina.txt " ] &&
+  [ "$(snapshot "$root" | tr '\n' ' ')" = ". ./.kajo-install ./Kajo ./projects ./projects/tarina.txt ./versions ./$v1 ./$v1/notes ./$v1/notes/tarina.txt " ] &&
     [ ! -e "$HOME/Desktop/Kajo.lnk" ] && [ ! -e "$key" ]
 }
 
 not_installed() {
   layout; rm "$root/.kajo-install"; local before=$(snapshot)
-  run -- --verify-uninstall; [ $rc = 1 ] && [ "$(snapshot)" = "$before" ] || return 1
-  run OK --; [ $rc = 1 ] && [ "$(snapshot)" = "$before" ]
+  run -- --verify-uninstall; unchanged 1 || return 1
+  run OK --; unchanged 1
 }
 
 answered_no() {
   layout; local before=$(snapshot)
-  run No --; [ $rc = 0 ] && [ "$(snapshot)" = "$before" ]
+  run No --; unchanged 0
 }
 
 app_running() {
   layout; cp /bin/sleep "$root/$v2/Kajo"; "$root/$v2/Kajo" 60 & local app=$! before=$(snapshot)
   run Yes -- --verify-uninstall; kill $app
-  [ $rc = 1 ] && [ "$(snapshot)" = "$before" ]
+  unchanged 1
 }
 
 record_leaves_install_folder() {
   layout; echo keep > "$root/../outside.txt"
   sed -i '1i ../outside.txt' "$root/installed-files.txt"; local before=$(snapshot)
-  run Yes -- --verify-uninstall; [ $rc = 1 ] && [ "$(snapshot)" = "$before" ]
+  run Yes -- --verify-uninstall; unchanged 1
 }
 
 check "a confirmed uninstall removes what the installer recorded and deletes its own exe" confirmed_uninstall
